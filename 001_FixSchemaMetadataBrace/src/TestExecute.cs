@@ -1,0 +1,18 @@
+using Terrasoft.Core;
+
+namespace FixSchemaMetadataBrace
+{
+	
+	/// <summary>
+	/// Runs the same brace repair as SchemaRightBraceFixOperation.
+	/// </summary>
+	public class TestExecute : IExecutor
+	{
+		public void Execute(UserConnection userConnection)
+		{
+			SchemaRightBraceFixOperation schemaRightBraceFixOperation = 
+				new SchemaRightBraceFixOperation();
+			schemaRightBraceFixOperation.Execute(userConnection);
+		}
+	}
+}
