@@ -13,13 +13,11 @@ namespace Host
 		}
 
 		protected override ILog CreateLogger(string name, LogLevel level, bool showLevel, bool showDateTime,
-			bool showLogName, string dateTimeFormat) =>
-			new ConsoleLogger(name, level, showLevel, showDateTime, showLogName, dateTimeFormat);
+			bool showLogName, string dateTimeFormat) => new ConsoleLogger(name);
 
 		private class ConsoleLogger : AbstractSimpleLogger
 		{
-			public ConsoleLogger(string name, LogLevel level, bool showLevel, bool showDateTime, bool showLogName,
-				string dateTimeFormat) : base(name, level, showLevel, showDateTime, showLogName, dateTimeFormat)
+			public ConsoleLogger(string name) : base(name, LogLevel.All, true, false, true, null)
 			{
 			}
 

@@ -16,21 +16,8 @@ namespace Terrasoft.Core.Entities
 		NotEqual
 	}
 
-	public class EntitySchemaColumn
+	public record EntitySchemaColumn(string Name, string SqlTypeName, string ReferenceSchemaName = null)
 	{
-		public EntitySchemaColumn(string name, string sqlTypeName, string referenceSchemaName = null)
-		{
-			Name = name;
-			SqlTypeName = sqlTypeName;
-			ReferenceSchemaName = referenceSchemaName;
-		}
-
-		public string Name { get; }
-
-		public string SqlTypeName { get; }
-
-		public string ReferenceSchemaName { get; }
-
 		public string ColumnValueName => ReferenceSchemaName == null ? Name : Name + "Id";
 	}
 
