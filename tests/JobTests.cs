@@ -9,7 +9,6 @@ using FixSchemaMetadataBrace;
 using Newtonsoft.Json;
 using Npgsql;
 using Terrasoft.Core;
-using Terrasoft.Core.Packages;
 using Xunit;
 
 namespace Tests
@@ -46,6 +45,8 @@ namespace Tests
 		}
 
 		private IEnumerable<string> Messages => Log.LoggerEvents.Select(e => e.RenderedMessage);
+
+		private IEnumerable<string> ConsoleLines => _console.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l);
 
 		[Fact]
 		public void SchemaBackupOperation_CopiesEntitySchemaRowsAndFailsOnceTheTableExists()
@@ -94,7 +95,9 @@ namespace Tests
 			Sql("UPDATE \"SysSchema\" SET \"MetaData\" = $1 WHERE \"Name\" = $2", Encoding.UTF8.GetBytes("{\"c\": 2}"), "Contact");
 			Sql("UPDATE \"SysSchema\" SET \"ParentId\" = $1 WHERE \"Name\" = $2", accountId, "Lead");
 			AddSchema("Opportunity", "EntitySchemaManager", "{}");
-			Assert.Equal(new[] { "AccountCopyExt", "Contact", "Lead", "Opportunity", "OtherLead" }, UpdateDBStructure());
+			UpdateDBStructure();
+			Assert.Equal(new[] { "AccountCopyExt", "Contact", "Lead", "Opportunity", "OtherLead" }
+				.Select(n => "Updating DB structure of schema " + n), ConsoleLines);
 		}
 
 		[Fact]
@@ -115,8 +118,7 @@ namespace Tests
 			new UpdateScenarioProcessLibUxImprovements.UpdateScenarioProcessLibUxImprovements()
 				.Execute(new UserConnection(_appConnection));
 			Assert.Equal(new[] { "Synchronization data saved for process LeadProcess",
-				"Synchronization data saved for process SalesProcess" },
-				_console.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l));
+				"Synchronization data saved for process SalesProcess" }, ConsoleLines);
 		}
 
 		public void Dispose()
@@ -149,17 +151,7 @@ namespace Tests
 		private string GetMetaDataText(string name) => new StreamReader(new MemoryStream(
 			(byte[])Sql("SELECT \"MetaData\" FROM \"SysSchema\" WHERE \"Name\" = $1", name))).ReadToEnd();
 
-		private IEnumerable<string> UpdateDBStructure()
-		{
-			var storage = new IgnoeBraceOnUpdateStructureDbStorage(_appConnection, _appConnection.Workspace.Id);
-			var schemas = JsonConvert.DeserializeObject<Dictionary<Guid, string>>((string)Sql(
-				"SELECT json_object_agg(\"UId\", \"Name\") FROM \"SysSchema\" WHERE \"ManagerName\" = $1", "EntitySchemaManager"));
-			foreach (KeyValuePair<Guid, string> schema in schemas)
-			{
-				storage.ModifiedSchemas[schema.Key] = new SchemaDescriptor { Name = schema.Value };
-			}
-			storage.UpdateDBStructure();
-			return storage.ModifiedSchemas.Values.Select(s => s.Name).OrderBy(n => n);
-		}
+		private void UpdateDBStructure() => Host.Program.Run(_appConnection,
+			"FixSchemaMetadataBrace.IgnoeBraceOnUpdateStructureDbStorage, FixSchemaMetadataBrace");
 	}
 }

@@ -16,8 +16,12 @@ namespace Host
 			LogManager.Adapter = new ConsoleLoggerFactoryAdapter();
 			string connectionString = Environment.GetEnvironmentVariable("PLATFORM_DB")
 				?? "Host=localhost;Username=postgres;Password=postgres;Database=platform";
-			var appConnection = new AppConnection(connectionString, "Default");
-			Type type = Type.GetType(args[0], true);
+			Run(new AppConnection(connectionString, "Default"), args[0]);
+		}
+
+		public static void Run(AppConnection appConnection, string typeName)
+		{
+			Type type = Type.GetType(typeName, true);
 			if (typeof(IExecutor).IsAssignableFrom(type))
 			{
 				((IExecutor)Activator.CreateInstance(type)).Execute(new UserConnection(appConnection));
