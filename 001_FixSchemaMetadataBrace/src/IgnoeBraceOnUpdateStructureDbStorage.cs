@@ -30,13 +30,13 @@ namespace FixSchemaMetadataBrace
 			// Uses the system user connection, so lookups run with that user's rights and
 			// workspace.
 			SchemaMetaDataFixUtils backupUtils = new SchemaMetaDataFixUtils(SystemUserConnection);
-			foreach (Guid notChangedSchemeUId in backupUtils.GetNotChangedSchemaUIds())
+			foreach (Guid notChangedSchemaUId in backupUtils.GetNotChangedSchemaUIds())
 			{
 				// Only schemas already marked as modified are removed; others are left untouched.
-				if (storage.ModifiedSchemas.ContainsKey(notChangedSchemeUId))
+				if (storage.ModifiedSchemas.ContainsKey(notChangedSchemaUId))
 				{
-					SchemaDescriptor unchangedSchema = storage.ModifiedSchemas[notChangedSchemeUId];
-					storage.ModifiedSchemas.Remove(notChangedSchemeUId);
+					SchemaDescriptor unchangedSchema = storage.ModifiedSchemas[notChangedSchemaUId];
+					storage.ModifiedSchemas.Remove(notChangedSchemaUId);
 					SchemaMetaDataFixUtils.OperationLog.Info($"Schema {unchangedSchema.Name} set as not changed");
 				}
 			}

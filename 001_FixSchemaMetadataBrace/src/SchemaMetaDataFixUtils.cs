@@ -47,7 +47,7 @@ namespace FixSchemaMetadataBrace
 		/// </summary>
 		public void BackupRecords()
 		{
-			Select selectIntoArguments = new Select(_userConnection)
+			Select selectQuery = new Select(_userConnection)
 				.Column("Id").As("Id")
 				.Column("UId").As("UId")
 				.Column("MetaData").As("MetaData")
@@ -59,7 +59,7 @@ namespace FixSchemaMetadataBrace
 			ExecuteWithLogging(new InsertSelect(_userConnection)
 				.Into(BackupSchema.Name)
 				.Set(new []{"Id", "UId", "MetaData", "ParentId", "SysPackageId"})
-				.FromSelect(selectIntoArguments));
+				.FromSelect(selectQuery));
 
 			// The logged count covers every row in the backup table, including rows from earlier
 			// runs.
@@ -122,9 +122,9 @@ namespace FixSchemaMetadataBrace
 					continue;
 				}
 
-				SysSchema oldMetaData = schemaBackup[uId];
+				SysSchema oldSchema = schemaBackup[uId];
 
-				if (!IsChanged(oldMetaData, schema))
+				if (!IsChanged(oldSchema, schema))
 				{
 					notChangedSchemas.Add(uId);
 				}
@@ -179,18 +179,18 @@ namespace FixSchemaMetadataBrace
 		/// formatting difference does not count as a change; schemas with a parent must match text
 		/// exactly.
 		/// </summary>
-		private bool IsChanged(SysSchema oldMetaData, SysSchema newMetaData)
+		private bool IsChanged(SysSchema oldSchema, SysSchema newSchema)
 		{
 			// A changed parent always counts as changed, whatever the metadata.
-			if (oldMetaData.ParentId != newMetaData.ParentId)
+			if (oldSchema.ParentId != newSchema.ParentId)
 			{
 				return true;
 			}
 
-			string oldContent = GetMetaDataText(oldMetaData);
-			string newContent = GetMetaDataText(newMetaData);
+			string oldContent = GetMetaDataText(oldSchema);
+			string newContent = GetMetaDataText(newSchema);
 			
-			if (oldMetaData.ParentId == Guid.Empty)
+			if (oldSchema.ParentId == Guid.Empty)
 			{
 				JObject oldObject = SafeDeserialize(oldContent);
 				JObject newObject = SafeDeserialize(newContent);
@@ -227,36 +227,36 @@ namespace FixSchemaMetadataBrace
 		/// can add further filters.
 		/// </summary>
 		private List<SysSchema> GetSchemasInCurrentWorkspace(EntitySchema table, Guid? workspaceId = null, 
-			string mangerName = null, Action<EntitySchemaQuery> action = null)
+			string managerName = null, Action<EntitySchemaQuery> action = null)
 		{
-			EntitySchemaQuery queryArguments = new EntitySchemaQuery(table);
-			queryArguments.PrimaryQueryColumn.IsAlwaysSelect = true;
-			queryArguments.AddColumn("UId");
-			queryArguments.AddColumn("MetaData");
-			queryArguments.AddColumn("Parent");
-			queryArguments.AddColumn("Name");
-			queryArguments.IgnoreDisplayValues = true;
+			EntitySchemaQuery query = new EntitySchemaQuery(table);
+			query.PrimaryQueryColumn.IsAlwaysSelect = true;
+			query.AddColumn("UId");
+			query.AddColumn("MetaData");
+			query.AddColumn("Parent");
+			query.AddColumn("Name");
+			query.IgnoreDisplayValues = true;
 			// Reads with the connection user's rights, not admin rights.
-			queryArguments.UseAdminRights = false;
-			queryArguments.UseLocalization = false;
+			query.UseAdminRights = false;
+			query.UseLocalization = false;
 			if (!workspaceId.IsNullOrEmpty())
 			{
-				queryArguments.Filters.Add(queryArguments.CreateFilterWithParameters(
+				query.Filters.Add(query.CreateFilterWithParameters(
 					FilterComparisonType.Equal,
 					"SysPackage.SysWorkspace",
 					workspaceId));
 			}
 
-			if (mangerName.IsNotNullOrWhiteSpace())
+			if (managerName.IsNotNullOrWhiteSpace())
 			{
-				queryArguments.Filters.Add(queryArguments.CreateFilterWithParameters(
+				query.Filters.Add(query.CreateFilterWithParameters(
 					FilterComparisonType.Equal,
 					"ManagerName",
-					mangerName));
+					managerName));
 			}
 
-			action?.Invoke(queryArguments);
-			return queryArguments.GetEntityCollection(_userConnection).Cast<SysSchema>().ToList();
+			action?.Invoke(query);
+			return query.GetEntityCollection(_userConnection).Cast<SysSchema>().ToList();
 		}
 		#endregion
 		#region List<tuple>
@@ -326,7 +326,7 @@ namespace FixSchemaMetadataBrace
 			OperationLog.Info("Fixing meta data");
 			int percent = 0;
 			int completed = 0;
-			foreach (var schemaHalf in schemasToFix)
+			foreach (var schemaToFix in schemasToFix)
 			{
 				using (var stream = new MemoryStream())
 				{
@@ -334,13 +334,13 @@ namespace FixSchemaMetadataBrace
 					// open for the update.
 					using (StreamWriter streamWriter = new StreamWriter(stream, Encoding.UTF8, 16384, true))
 					{
-						streamWriter.Write(schemaHalf.Item2);
+						streamWriter.Write(schemaToFix.Item2);
 					}
 					// Rewinds so the parameter is read from the start.
 					stream.Position = 0;
 					ExecuteWithLogging((Update)new Update(_userConnection, SysSchemaSchema.Name)
 						.Set("MetaData", Column.Parameter(stream))
-						.Where("Id").IsEqual(Column.Parameter(schemaHalf.Item1)));
+						.Where("Id").IsEqual(Column.Parameter(schemaToFix.Item1)));
 				}
 
 				completed++;
