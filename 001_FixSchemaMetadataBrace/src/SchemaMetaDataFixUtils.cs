@@ -259,7 +259,8 @@ namespace FixSchemaMetadataBrace
 			return query.GetEntityCollection(_userConnection).Cast<SysSchema>().ToList();
 		}
 		#endregion
-		#region List<tuple>
+
+		#region Methods: Public
 		/// <summary>
 		/// Returns primary key and repaired text for each row whose metadata parses only after a
 		/// newline and a closing brace are appended.
@@ -316,8 +317,7 @@ namespace FixSchemaMetadataBrace
 			OperationLog.Info($"Found {schemasInfo.Count} meta data items without brace.");
 			return schemasInfo;
 		}
-		#endregion
-		#region void
+
 		/// <summary>
 		/// Writes each repaired text as UTF-8 into SysSchema.MetaData by row Id.
 		/// </summary>
@@ -358,6 +358,7 @@ namespace FixSchemaMetadataBrace
 			OperationLog.Info("All meta data fixed");
 		}
 		#endregion
+
 		#region Fields: Private
 		private readonly UserConnection _userConnection;
 		private readonly Lazy<SysSchemaBackupSchema> _backupSchema;
