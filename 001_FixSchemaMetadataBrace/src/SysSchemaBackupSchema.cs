@@ -1,4 +1,3 @@
-using Common.Logging;
 using Terrasoft.Core.Configuration;
 using Terrasoft.Core.Entities;
 

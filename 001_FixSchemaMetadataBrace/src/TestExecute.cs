@@ -10,9 +10,7 @@ namespace FixSchemaMetadataBrace
 	{
 		public void Execute(UserConnection userConnection)
 		{
-			SchemaRightBraceFixOperation schemaRightBraceFixOperation = 
-				new SchemaRightBraceFixOperation();
-			schemaRightBraceFixOperation.Execute(userConnection);
+			new SchemaRightBraceFixOperation().Execute(userConnection);
 		}
 	}
 }

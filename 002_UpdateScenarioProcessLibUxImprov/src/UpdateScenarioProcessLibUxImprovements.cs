@@ -61,8 +61,7 @@ namespace UpdateScenarioProcessLibUxImprovements
 						string uId = reader.GetValue(reader.GetOrdinal("UId")).ToString();
 						// A value that is not a GUID string throws FormatException here and stops
 						// the whole update.
-						Guid processId = new Guid(uId);
-						yield return processId;
+						yield return new Guid(uId);
 					}
 				}
 			}
